@@ -14,6 +14,9 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.OpenSsl;
+using Org.BouncyCastle.Security;
 
 namespace ElevateAdmin;
 
@@ -30,10 +33,10 @@ public static class ReleaseVerifier
         using var document=JsonDocument.Parse(envelope); var root=document.RootElement;
         byte[] payload=Convert.FromBase64String(root.GetProperty("payload").GetString()!);
         byte[] signature=Convert.FromBase64String(root.GetProperty("signature").GetString()!);
-        using var ecdsa=ECDsa.Create(); ecdsa.ImportFromPem(publicKey);
+        var ecdsa=SignerUtilities.GetSigner("SHA-256withPLAIN-ECDSA"); ecdsa.Init(false,(AsymmetricKeyParameter)new PemReader(new StringReader(publicKey)).ReadObject()); ecdsa.BlockUpdate(payload,0,payload.Length);
         // The signature covers the exact payload bytes, and nothing is deserialized until it
         // passes; P1363 format means a raw r||s concatenation, not DER.
-        if(!ecdsa.VerifyData(payload,signature,HashAlgorithmName.SHA256,DSASignatureFormat.IeeeP1363FixedFieldConcatenation))
+        if(!ecdsa.VerifySignature(signature))
             throw new CryptographicException("Release signature rejected");
         var release=JsonSerializer.Deserialize<ReleaseInfo>(payload)
             ?? throw new InvalidDataException("Missing manifest payload");
