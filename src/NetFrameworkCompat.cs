@@ -99,5 +99,5 @@ namespace ElevateAdmin
 /// </summary>
 internal sealed class TextBox : System.Windows.Forms.TextBox
 {
-    public string PlaceholderText { set => new ToolTip().SetToolTip(this, value); }
+    public string PlaceholderText { set => new System.Windows.Forms.ToolTip().SetToolTip(this, value); }
 }
