@@ -22,7 +22,11 @@ namespace System.Threading.Tasks
         public TaskCompletionSource(TaskCreationOptions options) => source = new TaskCompletionSource<bool>(options);
         public Task Task => source.Task;
         public void SetResult() => source.SetResult(true);
-        public void SetException(Exception exception) => source.SetException(exception);
+        /// <summary>
+        /// Mono aborts background threads at exit, so SetupGate's thread can land in its catch
+        /// after SetResult; the abort then leaves the completed task as it is.
+        /// </summary>
+        public void SetException(Exception exception) => source.TrySetException(exception);
     }
 }
 
