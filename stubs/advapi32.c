@@ -25,8 +25,8 @@
 #include <sys/stat.h>
 #include <sys/wait.h>
 #include <unistd.h>
+#include "wide.h"
 
-typedef uint16_t wchar16;
 typedef struct { int type, state, controls, win32Exit, serviceExit, checkpoint, waitHint; } service_status;
 typedef struct { int type, state, controls, win32Exit, serviceExit, checkpoint, waitHint, pid, flags; } process_status;
 typedef void (*service_main)(uint32_t argc, wchar16 **argv);
@@ -38,21 +38,6 @@ typedef struct { int state, controls, exit, pid; } state_record;
 enum { STOPPED = 1, START_PENDING = 2, OWN_PROCESS = 0x10 };
 
 static int fail(int error) { errno = error; return 0; }
-
-/* UTF-16 from Mono's CharSet.Unicode marshalling to UTF-8. */
-static void narrow(const wchar16 *in, char *out, size_t size)
-{
-    size_t n = 0;
-    for (; in && *in && n + 4 < size; in++) {
-        uint32_t c = *in;
-        if (c >= 0xD800 && c < 0xDC00 && in[1] >= 0xDC00 && in[1] < 0xE000) c = 0x10000 + ((c - 0xD800) << 10) + (*++in - 0xDC00);
-        if (c < 0x80) out[n++] = c;
-        else if (c < 0x800) { out[n++] = 0xC0 | c >> 6; out[n++] = 0x80 | (c & 0x3F); }
-        else if (c < 0x10000) { out[n++] = 0xE0 | c >> 12; out[n++] = 0x80 | (c >> 6 & 0x3F); out[n++] = 0x80 | (c & 0x3F); }
-        else { out[n++] = 0xF0 | c >> 18; out[n++] = 0x80 | (c >> 12 & 0x3F); out[n++] = 0x80 | (c >> 6 & 0x3F); out[n++] = 0x80 | (c & 0x3F); }
-    }
-    out[n] = 0;
-}
 
 static void mkdirs(const char *path)
 {
