@@ -70,16 +70,23 @@ static int lock_state(const char *dir)
 
 static void unlock_state(int fd) { if (fd >= 0) close(fd); }
 
+/* Reads a small file whole; a missing file gives 0. */
+static int read_text(const char *path, char *text, size_t size)
+{
+    FILE *f = fopen(path, "r");
+    if (!f) return 0;
+    size_t n = fread(text, 1, size - 1, f);
+    fclose(f);
+    text[n] = 0;
+    return 1;
+}
+
 static int alive(int pid)
 {
     char path[64], stat[256];
     if (pid <= 0 || (kill(pid, 0) != 0 && errno != EPERM)) return 0;
     snprintf(path, sizeof path, "/proc/%d/stat", pid);
-    FILE *f = fopen(path, "r");
-    if (!f) return 0;
-    size_t n = fread(stat, 1, sizeof stat - 1, f);
-    fclose(f);
-    stat[n] = 0;
+    if (!read_text(path, stat, sizeof stat)) return 0;
     char *end = strrchr(stat, ')');
     return !(end && end[1] == ' ' && end[2] == 'Z');
 }
@@ -87,13 +94,9 @@ static int alive(int pid)
 /* Reads the recorded state; a service whose recorded process no longer lives reads as stopped. */
 static int read_state(const char *dir, state_record *record, int raw)
 {
-    char path[PATH_MAX];
+    char path[PATH_MAX], text[128];
     file_in(dir, "state", path);
-    FILE *f = fopen(path, "r");
-    if (!f) return 0;
-    int n = fscanf(f, "%d %d %d %d", &record->state, &record->controls, &record->exit, &record->pid);
-    fclose(f);
-    if (n != 4) return 0;
+    if (!read_text(path, text, sizeof text) || sscanf(text, "%d %d %d %d", &record->state, &record->controls, &record->exit, &record->pid) != 4) return 0;
     if (!raw && record->state != STOPPED && !alive(record->pid)) { record->state = STOPPED; record->controls = 0; }
     return 1;
 }
@@ -137,11 +140,7 @@ static int image_path(const char *dir, char *image, size_t size)
 {
     char path[PATH_MAX], xml[16384];
     file_in(dir, "values.xml", path);
-    FILE *f = fopen(path, "r");
-    if (!f) return 0;
-    size_t n = fread(xml, 1, sizeof xml - 1, f);
-    fclose(f);
-    xml[n] = 0;
+    if (!read_text(path, xml, sizeof xml)) return 0;
     char *value = strstr(xml, "name=\"ImagePath\"");
     char *start = value ? strchr(value, '>') : NULL;
     char *end = start ? strstr(start, "</value>") : NULL;
@@ -202,7 +201,7 @@ static int split_command(char *line, char **argv, int max)
 {
     int argc = 0;
     char *p = line;
-    while (*p && argc < max - 1) {
+    while (*p && argc < max - 2) { /* room for mono in front and the terminator */
         while (*p == ' ') p++;
         if (!*p) break;
         char *start = p, *out = p;
