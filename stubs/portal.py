@@ -66,8 +66,8 @@ def main():
     args = parser.parse_args()
     Portal.tokens = set(args.tokens or [secrets.token_urlsafe(24)])
     with tempfile.TemporaryDirectory() as folder:
-        # A subject of its own: cert-sync names Mono's trusted certificates by a hash of the subject.
         cert, key = os.path.join(folder, "cert.pem"), os.path.join(folder, "key.pem")
+        # A subject of its own: cert-sync names Mono's trusted certificates by a hash of the subject.
         subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-keyout", key, "-out", cert, "-days", "2",
                         "-subj", f"/CN=localhost/O=portal stand-in {secrets.token_hex(8)}", "-addext", "subjectAltName=DNS:localhost"], check=True, capture_output=True)
         subprocess.run(["cert-sync", "--quiet", "--user", cert], check=True, capture_output=True)

@@ -29,15 +29,14 @@ public class ReleaseVerifierTests
     }
 
     /// <summary>A signed envelope of a release of 0.4.7 for the package bytes, with one field changed.</summary>
-    internal static string Envelope(AsymmetricKeyParameter signer, string? field = null, object? value = null, string server = Server, string version = "0.4.7", byte[]? package = null)
+    internal static string Envelope(AsymmetricKeyParameter signer, string? field = null, object? value = null, string server = Server, string version = "0.4.7")
     {
-        package ??= Package;
         var release = new Dictionary<string, object>
         {
             ["schema"] = 1, ["version"] = version, ["sequence"] = 14L,
             ["issuedAt"] = DateTimeOffset.UtcNow.AddMinutes(-1).ToString("o"), ["expiresAt"] = DateTimeOffset.UtcNow.AddDays(10).ToString("o"),
             ["platform"] = "windows-x64", ["url"] = new Uri(new Uri(server), "/downloads/releases/ElevateAdminSetup-" + version + ".exe").AbsoluteUri,
-            ["sha256"] = BitConverter.ToString(SHA256.Create().ComputeHash(package)).Replace("-", "").ToLowerInvariant(), ["size"] = (long)package.Length, ["channel"] = "stable",
+            ["sha256"] = BitConverter.ToString(SHA256.Create().ComputeHash(Package)).Replace("-", "").ToLowerInvariant(), ["size"] = (long)Package.Length, ["channel"] = "stable",
         };
         if (field != null) release[field] = value!;
         var payload = JsonSerializer.SerializeToUtf8Bytes(release);
