@@ -131,6 +131,7 @@ internal class Program
             {
                 working = false;
                 foreach (var b in new[] { install, repair, uninstall }) b.Enabled = true;
+                token.Enabled = true;
                 // The check is repeated after every operation. If the identity file remains after
                 // an uninstall without erase, Install stays disabled.
                 try { if (ElevateAdmin.WindowsService.Installed() || System.IO.File.Exists(ElevateAdmin.IdentityStore.FilePath)) { install.Enabled = false; token.Enabled = false; } } catch { }
