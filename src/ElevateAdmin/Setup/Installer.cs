@@ -70,13 +70,12 @@ public static class Installer
         // Build metadata after a plus sign is dropped, so a product version of 0.4.5+abc compares
         // as 0.4.5.
         var installed = FileVersionInfo.GetVersionInfo(ProtectedFiles.AgentPath).ProductVersion?.Split('+')[0] ?? throw new InvalidDataException("Installed agent version unavailable");
-        const string publicKey = "-----BEGIN PUBLIC KEY-----\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEfne8i3AiFe+msIA5Dlsam6ZvJgQQ\nH3P7ncAUSIVqg0o9kDB/SIK7E33sqfEMEkwWBHAsEvzb13rVabewc8xSbw==\n-----END PUBLIC KEY-----";
         var identity = IdentityStore.Load(); var json = File.ReadAllText(manifest); using var document = JsonDocument.Parse(json);
         using var payload = JsonDocument.Parse(Convert.FromBase64String(document.RootElement.GetProperty("payload").GetString()!));
         // The channel is read from the Base64 payload and passed to the verifier together with the
         // stored server and the installed version.
         var channel = payload.RootElement.GetProperty("channel").GetString()!;
-        var release = ReleaseVerifier.Verify(json, publicKey, identity.Server, installed, 0, channel);
+        var release = ReleaseVerifier.Verify(json, ReleaseTrust.PublicKeyPem, identity.Server, installed, 0, channel);
         // After verification, the release must name exactly this build's version, and only then is
         // the setup file checked against it.
         if (release.version != ReleaseTrust.Version) throw new InvalidDataException("Installer version mismatch");
