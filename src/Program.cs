@@ -141,8 +141,8 @@ internal class Program
         {
             // Both values are read here on the UI thread, so the operation itself never touches
             // the controls.
-            var server = url.Text; var token_ = token.Text.Trim();
-            await Run(() => ElevateAdmin.Setup.Installer.Install(server, token_, Status));
+            var server = url.Text; var enrollment = token.Text.Trim();
+            await Run(() => ElevateAdmin.Setup.Installer.Install(server, enrollment, Status));
         }
         async void RepairClick(object? _, EventArgs __) => await Run(() => ElevateAdmin.Setup.Installer.Repair(Status));
         async void UninstallClick(object? _, EventArgs __)
